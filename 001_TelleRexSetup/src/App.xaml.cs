@@ -97,8 +97,8 @@ namespace TelleRex.Setup
                     ? options.InstallDirectory
                     : null;
 
-                // Silent uninstall always keeps user data.
-                var uninstall = await SetupOrchestrator.RunUninstallAsync(exePath, uninstallTarget, removeUserData: false);
+                // A silent run has no window to start the worker after closing, so the cleanup starts it.
+                var uninstall = await SetupOrchestrator.RunUninstallAsync(exePath, uninstallTarget, deferSelfDeletion: false);
                 return uninstall.Success ? 0 : 1;
             }
 
@@ -115,7 +115,7 @@ namespace TelleRex.Setup
                 return 3;
             }
 
-            return result.VerificationStatus == PayloadVerificationStatus.Passed ? 1 : 2;
+            return result.VerificationStatus == PayloadVerificationStatus.Ok ? 1 : 2;
         }
 
         private static void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)

@@ -164,15 +164,15 @@ public partial class MainWindow : Window
             return;
         }
 
-        // An HMAC is required only for a packaged release stub that is not a dev stub.
+        // An embedded payload is expected only for a packaged release stub that is not a dev stub.
         bool isRelease = SetupOrchestrator.IsPackagedReleaseStub() && !_options.IsDevStub;
-        var st = PayloadVerificationStatus.Missing;
+        var st = PayloadVerificationStatus.NotEmbedded;
         var info = default(PayloadTrailerInfo);
-        if (!PayloadTrailer.TryReadTrailer(_exePath, out info, out st, requireHmac: isRelease))
+        if (!PayloadTrailer.TryReadTrailer(_exePath, out info, out st, expectEmbeddedPayload: isRelease))
         {
             // Only a truncated package is reported here; other failed reads leave the configure
             // panel showing.
-            if (st == PayloadVerificationStatus.Truncated)
+            if (st == PayloadVerificationStatus.TruncatedDownload)
             {
                 // Bytes to megabytes: 52,428,800 bytes gives 50.0. If the file is gone, 0 is
                 // reported.
@@ -562,14 +562,14 @@ public partial class MainWindow : Window
                 _activeErrorKind = ActiveErrorKind.Cancelled;
                 ShowError(_strings.CancelledTitle, _strings.CancelledBody);
             }
-            else if (result.VerificationStatus == PayloadVerificationStatus.Truncated)
+            else if (result.VerificationStatus == PayloadVerificationStatus.TruncatedDownload)
             {
                 // Uses the byte count from the result rather than reading the file again.
                 _lastTruncatedMb = result.InstallerFileBytes / (1024.0 * 1024.0);
                 _activeErrorKind = ActiveErrorKind.Truncated;
                 ShowError(_strings.TruncatedTitle, string.Format(_strings.TruncatedBody, _lastTruncatedMb));
             }
-            else if (result.VerificationStatus == PayloadVerificationStatus.IntegrityFailure)
+            else if (result.VerificationStatus == PayloadVerificationStatus.CorruptedChecksum)
             {
                 _activeErrorKind = ActiveErrorKind.Corrupted;
                 ShowError(_strings.CorruptedTitle, _strings.CorruptedBody);
@@ -642,9 +642,9 @@ public partial class MainWindow : Window
             // Hiding the confirm and cancel row prevents a second uninstall from being started.
             UninstallActionRow.Visibility = Visibility.Collapsed;
             LblUninstallBody.Text = _strings.UninstallingStage;
-            // No folder override is passed and the run is quiet; no progress is reported to this
-            // window.
-            var result = await SetupOrchestrator.RunUninstallAsync(_exePath, targetFolderOverride: null, quiet: true);
+            // No folder is passed and self-deletion is deferred: MainWindow_Closed starts the worker
+            // for the pending target.
+            var result = await SetupOrchestrator.RunUninstallAsync(_exePath, explicitDirectory: null, deferSelfDeletion: true);
             _isUninstalling = false;
             _isBusy = false;
             if (result.Success)
