@@ -94,11 +94,12 @@ public class InstallUninstallTests : IDisposable
     {
         Directory.CreateDirectory(Game);
         var ini = Path.Combine(Game, "GameSetup.ini");
-        File.WriteAllLines(ini, ["; shipped", "[Display]", "Width=1280", "Fullscreen=0", "", "[Audio]", "Volume=80"]);
+        File.WriteAllLines(ini, ["; shipped", "[Display]", "Width=1280", "", "[Audio]", "Volume=80"]);
 
         GameSetupIniWriter.WriteDisplayMode(Game, fullscreen: true);
-
         Assert.Equal(["; shipped", "[Display]", "Width=1280", "Fullscreen=1", "", "[Audio]", "Volume=80"], File.ReadAllLines(ini));
+        GameSetupIniWriter.WriteDisplayMode(Game, fullscreen: false);
+        Assert.Equal(["; shipped", "[Display]", "Width=1280", "Fullscreen=0", "", "[Audio]", "Volume=80"], File.ReadAllLines(ini));
 
         File.WriteAllLines(ini, ["[Audio]", "Volume=80"]);
         GameSetupIniWriter.WriteDisplayMode(Game, fullscreen: false);
