@@ -27,8 +27,7 @@ internal sealed class RegistryKey(string folder) : IDisposable
 {
     private string ValuesFile => Path.Combine(folder, "values.txt");
 
-    private string SubFolder(string name) =>
-        Path.Combine(new[] { folder }.Concat(name.Split('\\', StringSplitOptions.RemoveEmptyEntries)).ToArray());
+    private string SubFolder(string name) => Path.Combine(folder, name.Replace('\\', Path.DirectorySeparatorChar));
 
     public RegistryKey CreateSubKey(string name)
     {
