@@ -350,9 +350,9 @@ public partial class MainWindow : Window
                     LblErrorBody.Text = _strings.CancelledBody;
                     break;
                 case ActiveErrorKind.Custom:
-                    // A custom error in an uninstall run takes the uninstall headline as its
-                    // title.
-                    LblErrorTitle.Text = _options.IsUninstall
+                    // A custom error in an uninstall or uninstall-worker run takes the uninstall
+                    // headline as its title.
+                    LblErrorTitle.Text = _options.IsUninstall || _options.IsUninstallWorker
                         ? _strings.UninstallHeadline
                         : _strings.ErrorGenericTitle;
                     // The cached message is the raw text stored by the caller, so exception text
