@@ -88,9 +88,9 @@ public static class PayloadTrailer
         // Example: a 1000-byte stub and a 500-byte payload put the trailer at 1500..1555, and 4
         // zero bytes bring the file to 1560. Scanning from 1560, padding 4 checks that bytes
         // 1556..1559 are zero and reads the trailer at 1500, whose 1000 + 500 equals 1500.
-        for (int paddingPad = 0; paddingPad < AlignmentBoundary; paddingPad++)
+        for (int padding = 0; padding < AlignmentBoundary; padding++)
         {
-            long candidateEnd = trailerScanEnd - paddingPad;
+            long candidateEnd = trailerScanEnd - padding;
             long trailerOffset = candidateEnd - TrailerSize;
             if (trailerOffset < 0)
             {
@@ -100,13 +100,13 @@ public static class PayloadTrailer
             // Bytes between a candidate trailer end and the scan end must all be padding zeros.
             // The first non-zero byte ends the search, since every larger padding would include
             // that byte too.
-            if (paddingPad > 0)
+            if (padding > 0)
             {
                 fs.Seek(candidateEnd, SeekOrigin.Begin);
-                var padSlice = zeroCheck[..paddingPad];
+                var padSlice = zeroCheck[..padding];
                 fs.ReadExactly(padSlice);
                 var allZero = true;
-                for (var idx = 0; idx < paddingPad; idx++)
+                for (var idx = 0; idx < padding; idx++)
                 {
                     if (padSlice[idx] != 0)
                     {
@@ -124,12 +124,11 @@ public static class PayloadTrailer
             fs.Seek(trailerOffset, SeekOrigin.Begin);
             fs.ReadExactly(trailerScratch);
 
-            if (trailerScratch[..8].SequenceEqual(Magic))
+            if (trailerScratch[..MagicLength].SequenceEqual(Magic))
             {
                 var payloadOffset = BinaryPrimitives.ReadInt64LittleEndian(trailerScratch.Slice(8, 8));
                 var payloadLength = BinaryPrimitives.ReadInt64LittleEndian(trailerScratch.Slice(16, 8));
-                Span<byte> shaSlice = trailerScratch.Slice(24, 32);
-                var expectedSha = shaSlice.ToArray();
+                var expectedSha = trailerScratch.Slice(24, 32).ToArray();
 
                 // The payload must be non-empty, start after byte 0 and run right up to the
                 // trailer; otherwise the trailer cannot describe this file.
@@ -279,7 +278,7 @@ public static class PayloadTrailer
         }
 
         Span<byte> trailer = stackalloc byte[TrailerSize];
-        Magic.CopyTo(trailer[..8]);
+        Magic.CopyTo(trailer[..MagicLength]);
         BinaryPrimitives.WriteInt64LittleEndian(trailer.Slice(8, 8), payloadOffset);
         BinaryPrimitives.WriteInt64LittleEndian(trailer.Slice(16, 8), payloadLength);
         sha256.CopyTo(trailer.Slice(24, 32));
@@ -409,33 +408,33 @@ public static class PayloadTrailer
         fs.ReadExactly(magicBytes);
         ushort magic = BinaryPrimitives.ReadUInt16LittleEndian(magicBytes);
 
-        int dataDirOffset;
-        int minOptOffset;
+        int numberOfRvaAndSizesOffset;
+        int securityDirEntryOffset;
         // NumberOfRvaAndSizes is at 92 or 108, and the data directories follow it at 96 or 112.
         // The security directory is entry 4, 32 bytes further on, at 128 or 144, and the optional
         // header must be long enough to hold that 8-byte entry.
         if (magic == Pe32Magic)
         {
-            dataDirOffset = 92;
-            minOptOffset = 128;
+            numberOfRvaAndSizesOffset = 92;
+            securityDirEntryOffset = 128;
         }
         else if (magic == Pe32PlusMagic)
         {
-            dataDirOffset = 108;
-            minOptOffset = 144;
+            numberOfRvaAndSizesOffset = 108;
+            securityDirEntryOffset = 144;
         }
         else
         {
             return default;
         }
 
-        if (sizeOfOptionalHeader < minOptOffset + 8)
+        if (sizeOfOptionalHeader < securityDirEntryOffset + 8)
         {
             return default;
         }
 
         Span<byte> numDirsBytes = stackalloc byte[4];
-        fs.Seek(optionalHeaderOffset + dataDirOffset, SeekOrigin.Begin);
+        fs.Seek(optionalHeaderOffset + numberOfRvaAndSizesOffset, SeekOrigin.Begin);
         fs.ReadExactly(numDirsBytes);
         var numberOfRvaAndSizes = BinaryPrimitives.ReadUInt32LittleEndian(numDirsBytes);
 
@@ -446,7 +445,7 @@ public static class PayloadTrailer
             return new PeSecurityHeaderInfo(true, optionalHeaderOffset + 64, -1, 0, 0);
         }
 
-        long securityDirOffset = optionalHeaderOffset + minOptOffset;
+        long securityDirOffset = optionalHeaderOffset + securityDirEntryOffset;
         Span<byte> dirValues = stackalloc byte[8];
         fs.Seek(securityDirOffset, SeekOrigin.Begin);
         fs.ReadExactly(dirValues);
