@@ -166,13 +166,11 @@ public partial class MainWindow : Window
 
         // An embedded payload is expected only for a packaged release stub that is not a dev stub.
         bool isRelease = SetupOrchestrator.IsPackagedReleaseStub() && !_options.IsDevStub;
-        var st = PayloadVerificationStatus.NotEmbedded;
-        var info = default(PayloadTrailerInfo);
-        if (!PayloadTrailer.TryReadTrailer(_exePath, out info, out st, expectEmbeddedPayload: isRelease))
+        if (!PayloadTrailer.TryReadTrailer(_exePath, out _, out var status, expectEmbeddedPayload: isRelease))
         {
             // Only a truncated package is reported here; other failed reads leave the configure
             // panel showing.
-            if (st == PayloadVerificationStatus.TruncatedDownload)
+            if (status == PayloadVerificationStatus.TruncatedDownload)
             {
                 // Bytes to megabytes: 52,428,800 bytes gives 50.0. If the file is gone, 0 is
                 // reported.
@@ -242,8 +240,8 @@ public partial class MainWindow : Window
                 Fill = gold ? BrushGoldEmber : BrushCrimsonEmber
             };
             // The 830 by 520 range matches the window size set in the XAML.
-            double x = _rng.NextDouble() * (830);
-            double y = _rng.NextDouble() * (520);
+            double x = _rng.NextDouble() * 830;
+            double y = _rng.NextDouble() * 520;
             Canvas.SetLeft(dot, x);
             Canvas.SetTop(dot, y);
             EmberCanvas.Children.Add(dot);
@@ -382,12 +380,12 @@ public partial class MainWindow : Window
 
     private void UpdateFreeSpaceLabel()
     {
-        // A null result fails the >= 3.0 test below, so an unknown free space counts as too
+        // A null result fails the minimum test below, so an unknown free space counts as too
         // little.
         var free = WindowsIntegration.GetAvailableFreeSpaceGb(TxtInstallDir.Text);
         // The threshold is 3 GB: 2.9 shows the insufficient-space text in red and disables
         // Install.
-        bool ok = free is >= 3.0;
+        bool ok = free >= SetupOrchestrator.MinimumRequiredGb;
         LblFreeSpace.Text = ok && free is { }
             ? string.Format(_strings.FreeSpaceFormat, free.Value)
             : _strings.InsufficientSpaceError;
