@@ -162,9 +162,9 @@ namespace TelleRex.Setup
 
                 // The 880 Hz tone enters 80 ms in (sample 1764). It is timed from its own entry,
                 // so its fade-in and decay start there.
-                var secondaryInput = Math.Max(0.0, t - 0.08);
+                var highToneTime = Math.Max(0.0, t - 0.08);
                 var highTone = t >= 0.08
-                    ? Math.Sin(2.0 * Math.PI * 880.0 * secondaryInput) * Math.Exp(-secondaryInput * 9.0) * Math.Min(1.0, (secondaryInput * SampleRate) / 40.0)
+                    ? Math.Sin(2.0 * Math.PI * 880.0 * highToneTime) * Math.Exp(-highToneTime * 9.0) * Math.Min(1.0, highToneTime * SampleRate / 40.0)
                     : 0.0;
 
                 var sample = (0.5 * lowTone + 0.65 * highTone) * 0.26;
