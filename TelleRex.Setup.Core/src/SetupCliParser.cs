@@ -11,123 +11,123 @@ public static class SetupCliParser
 {
     public static SetupOptions Parse(string[] args)
     {
-        var o = new SetupOptions();
+        var options = new SetupOptions();
         for (var i = 0; i < args.Length; i++)
         {
             // Whitespace-only arguments trim to empty and are skipped, so they never act as a
             // switch or as a value.
-            var a = args[i].Trim();
-            if (string.IsNullOrEmpty(a)) continue;
-            if (a.Equals("--silent", StringComparison.OrdinalIgnoreCase)
-                || a.Equals("/verysilent", StringComparison.OrdinalIgnoreCase)
-                || a.Equals("/silent", StringComparison.OrdinalIgnoreCase))
+            var arg = args[i].Trim();
+            if (string.IsNullOrEmpty(arg)) continue;
+            if (arg.Equals("--silent", StringComparison.OrdinalIgnoreCase)
+                || arg.Equals("/verysilent", StringComparison.OrdinalIgnoreCase)
+                || arg.Equals("/silent", StringComparison.OrdinalIgnoreCase))
             {
-                o.IsSilent = true;
+                options.IsSilent = true;
                 continue;
             }
-            if (a.Equals("--uninstall", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--uninstall", StringComparison.OrdinalIgnoreCase))
             {
-                o.IsUninstall = true;
+                options.IsUninstall = true;
                 continue;
             }
-            if (a.Equals("--uninstall-worker", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--uninstall-worker", StringComparison.OrdinalIgnoreCase))
             {
-                o.IsUninstallWorker = true;
+                options.IsUninstallWorker = true;
                 continue;
             }
-            if (a.Equals("--dev-stub", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--dev-stub", StringComparison.OrdinalIgnoreCase))
             {
-                o.IsDevStub = true;
+                options.IsDevStub = true;
                 continue;
             }
             // The inline form applies only when the value is non-blank once quotes are stripped. A
             // blank "--target=" matches no other branch and is ignored.
-            if (a.StartsWith("--target=", StringComparison.OrdinalIgnoreCase)
-                && !string.IsNullOrWhiteSpace(a[("--target=".Length)..].Trim().Trim('"')))
+            if (arg.StartsWith("--target=", StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrWhiteSpace(arg["--target=".Length..].Trim().Trim('"')))
             {
                 // Surrounding double quotes are stripped, and a relative path is resolved against
                 // the current working directory.
-                o.UninstallTargetDirectory = Path.GetFullPath(a[("--target=".Length)..].Trim().Trim('"'));
+                options.UninstallTargetDirectory = Path.GetFullPath(arg["--target=".Length..].Trim().Trim('"'));
                 continue;
             }
             // The following argument is consumed as the value without checking whether it is
             // itself a switch. If it is blank, the target is left unchanged but the argument is
             // still consumed. A trailing "--target" with nothing after it is ignored.
-            if (a.Equals("--target", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
+            if (arg.Equals("--target", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
             {
-                var v = args[++i].Trim().Trim('"');
-                if (!string.IsNullOrWhiteSpace(v))
-                    o.UninstallTargetDirectory = Path.GetFullPath(v);
+                var value = args[++i].Trim().Trim('"');
+                if (!string.IsNullOrWhiteSpace(value))
+                    options.UninstallTargetDirectory = Path.GetFullPath(value);
                 continue;
             }
-            if (a.StartsWith("--parent-pid=", StringComparison.OrdinalIgnoreCase))
+            if (arg.StartsWith("--parent-pid=", StringComparison.OrdinalIgnoreCase))
             {
-                var raw = a[("--parent-pid=".Length)..].Trim();
+                var raw = arg["--parent-pid=".Length..].Trim();
                 // Only positive integers are kept, so "--parent-pid=0" or "--parent-pid=abc"
                 // leaves ParentProcessId as it was.
-                if (int.TryParse(raw, out var pid) && pid > 0) o.ParentProcessId = pid;
+                if (int.TryParse(raw, out var pid) && pid > 0) options.ParentProcessId = pid;
                 continue;
             }
-            if (a.Equals("--parent-pid", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
+            if (arg.Equals("--parent-pid", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
             {
-                if (int.TryParse(args[++i].Trim(), out var pid) && pid > 0) o.ParentProcessId = pid;
+                if (int.TryParse(args[++i].Trim(), out var pid) && pid > 0) options.ParentProcessId = pid;
                 continue;
             }
             // "--windowed" and "--fullscreen" write the same flag, so with "--windowed
             // --fullscreen" the result is fullscreen.
-            if (a.Equals("--windowed", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--windowed", StringComparison.OrdinalIgnoreCase))
             {
-                o.Fullscreen = false;
+                options.Fullscreen = false;
                 continue;
             }
-            if (a.Equals("--fullscreen", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--fullscreen", StringComparison.OrdinalIgnoreCase))
             {
-                o.Fullscreen = true;
+                options.Fullscreen = true;
                 continue;
             }
-            if (a.Equals("--legacy-gpu", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--legacy-gpu", StringComparison.OrdinalIgnoreCase))
             {
-                o.ModernGraphics = false;
+                options.ModernGraphics = false;
                 continue;
             }
             // This single switch clears both shortcut flags, and no switch here turns them back
             // on.
-            if (a.Equals("--no-shortcuts", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--no-shortcuts", StringComparison.OrdinalIgnoreCase))
             {
-                o.CreateDesktopShortcut = false;
-                o.CreateStartMenuShortcut = false;
+                options.CreateDesktopShortcut = false;
+                options.CreateStartMenuShortcut = false;
                 continue;
             }
-            if (a.StartsWith("--dir=", StringComparison.OrdinalIgnoreCase)
-                && !string.IsNullOrWhiteSpace(a[("--dir=".Length)..].Trim().Trim('"')))
+            if (arg.StartsWith("--dir=", StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrWhiteSpace(arg["--dir=".Length..].Trim().Trim('"')))
             {
-                o.InstallDirectory = Path.GetFullPath(a[("--dir=".Length)..].Trim().Trim('"'));
+                options.InstallDirectory = Path.GetFullPath(arg["--dir=".Length..].Trim().Trim('"'));
                 continue;
             }
             // "/dir=" behaves exactly like "--dir=".
-            if (a.StartsWith("/dir=", StringComparison.OrdinalIgnoreCase)
-                && !string.IsNullOrWhiteSpace(a[("/dir=".Length)..].Trim().Trim('"')))
+            if (arg.StartsWith("/dir=", StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrWhiteSpace(arg["/dir=".Length..].Trim().Trim('"')))
             {
-                o.InstallDirectory = Path.GetFullPath(a[("/dir=".Length)..].Trim().Trim('"'));
+                options.InstallDirectory = Path.GetFullPath(arg["/dir=".Length..].Trim().Trim('"'));
                 continue;
             }
-            if (a.Equals("--dir", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
+            if (arg.Equals("--dir", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
             {
-                var v = args[++i].Trim().Trim('"');
-                if (!string.IsNullOrWhiteSpace(v))
-                    o.InstallDirectory = Path.GetFullPath(v);
+                var value = args[++i].Trim().Trim('"');
+                if (!string.IsNullOrWhiteSpace(value))
+                    options.InstallDirectory = Path.GetFullPath(value);
                 continue;
             }
-            if (a.StartsWith("--lang=", StringComparison.OrdinalIgnoreCase))
+            if (arg.StartsWith("--lang=", StringComparison.OrdinalIgnoreCase))
             {
                 // The value is lowercased before the check, so "--lang=EN" gives "en". Any
                 // language other than ar, en or es leaves Language untouched.
-                var raw = a[("--lang=".Length)..].Trim().ToLowerInvariant();
+                var raw = arg["--lang=".Length..].Trim().ToLowerInvariant();
                 if (raw is "ar" or "en" or "es")
-                    o.Language = raw;
+                    options.Language = raw;
             }
         }
 
-        return o;
+        return options;
     }
 }
