@@ -2,8 +2,6 @@
  * Record of one payload check: its status, the trailer when one was found, the file length, and an
  * optional hash hex string and message.
  */
-using System.Security.Cryptography;
-
 namespace TelleRex.Setup.Core;
 
 public sealed record PayloadVerificationResult(
